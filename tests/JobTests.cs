@@ -163,7 +163,7 @@ public class JobTests : IDisposable
 		string list = host.Command("btnQRList_list");
 		Assert.Matches("^Code: A7K2M9\nDate: [-0-9: ]+\nBuyer: Иванов Иван\nSum: 1250.00\nCode: C9X4T6\nDate: [-0-9: ]+\nBuyer: Сидоров Олег\nSum: 3100.00\n$", list);
 		Assert.Equal(216, host.objects["Content"].transform.GetChild(1).GetChild(1).GetComponent<RectTransform>().sizeDelta.x, 0.01);
-		Assert.Contains("tUser: Сидоров Олег\n", host.Command("item 1"));
+		Assert.Contains("tUser: Иванов Иван\n", host.Command("item 0"));
 	}
 
 	[Fact]
