@@ -64,9 +64,10 @@ namespace UnityEngine
 			return copy;
 		}
 
+		// Only objects are destroyed here: src/ destroys no single component.
 		public static void Destroy(Object o)
 		{
-			Engine.destroyed.Add(o as GameObject ?? ((Component)o).gameObject);
+			Engine.destroyed.Add((GameObject)o);
 		}
 	}
 
