@@ -19,6 +19,8 @@ public class JobTests : IDisposable
 	private const string Info = "tBtnLogout: kassa1 (выход)\ngoName: Сырная лавка на Садовой\ngoBallanceTitle: Баланс\ngoBallanceValue: 15400.50\ngoLimitTitle: Лимит\ngoLimitValue: 50000.00\n";
 	private const string LoginPanel = "goLogin: []\ngoPasswd: []\n";
 	private readonly string dir = Directory.CreateTempSubdirectory().FullName;
+	private readonly string prefs;
+	private readonly string data = Path.Combine(AppContext.BaseDirectory, "cabinet.json");
 	private readonly List<Host> hosts = new List<Host>();
 	private readonly int port;
 	private Site site;
@@ -29,9 +31,10 @@ public class JobTests : IDisposable
 		free.Start();
 		port = ((IPEndPoint)free.LocalEndpoint).Port;
 		free.Stop();
-		site = new Site(port, Path.Combine(AppContext.BaseDirectory, "cabinet.json"));
+		site = new Site(port, data);
 		Environment.SetEnvironmentVariable("UNITY_WEB_HOST", "127.0.0.1:" + port);
-		Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS", Path.Combine(dir, "prefs.json"));
+		prefs = Path.Combine(dir, "prefs.json");
+		Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS", prefs);
 	}
 
 	public void Dispose()
@@ -84,11 +87,11 @@ public class JobTests : IDisposable
 	{
 		Assert.Equal(LoginPanel, Scene().Command(""));
 		LoggedIn().Command("btnLogin_click");
-		string saved = File.ReadAllText(Path.Combine(dir, "prefs.json"));
+		string saved = File.ReadAllText(prefs);
 		Assert.DoesNotContain("qwerty", saved);
 		Assert.Equal(Info, Scene().Command(""));
 
-		File.WriteAllText(Path.Combine(dir, "prefs.json"), "{\"cashier\":\"" + AES.Encrypt("{\"login\":\"kassa1\",\"passwd\":\"qwerty\"}", "another password") + "\"}");
+		File.WriteAllText(prefs, "{\"cashier\":\"" + AES.Encrypt("{\"login\":\"kassa1\",\"passwd\":\"qwerty\"}", "another password") + "\"}");
 		Assert.Equal(LoginPanel, Scene().Command(""));
 	}
 
@@ -96,7 +99,7 @@ public class JobTests : IDisposable
 	public void LogIn_ShowsTheCabinetOrTheReason()
 	{
 		Assert.Equal("goMessage: Не правильный Логин или Пароль\n" + LoginPanel, LoggedIn("wrong").Command("btnLogin_click"));
-		Assert.False(File.Exists(Path.Combine(dir, "prefs.json")));
+		Assert.False(File.Exists(prefs));
 		Assert.Equal(Info, LoggedIn().Command("btnLogin_click"));
 
 		site.Dispose();
@@ -113,7 +116,7 @@ public class JobTests : IDisposable
 
 		host.Command("btnQRList_list");
 		site.Dispose();
-		site = new Site(port, Path.Combine(AppContext.BaseDirectory, "cabinet.json"));
+		site = new Site(port, data);
 		Assert.Equal("goMessage: Не правильный Логин или Пароль\n" + LoginPanel, host.Command("btnClose_click"));
 	}
 
@@ -191,7 +194,7 @@ public class JobTests : IDisposable
 		Host host = LoggedIn();
 		host.Command("btnLogin_click");
 		Assert.Equal(LoginPanel, host.Command("btnLogout_click"));
-		Assert.Equal("{}", File.ReadAllText(Path.Combine(dir, "prefs.json")));
+		Assert.Equal("{}", File.ReadAllText(prefs));
 		Assert.Equal("goMessage: Не правильный Логин или Пароль\n" + LoginPanel, host.Command("btnQRList_list"));
 	}
 
