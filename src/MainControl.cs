@@ -458,12 +458,14 @@ public class MainControl : MonoBehaviour
 	{
 		string QrCode = null;
 		IBarcodeReader barCodeReader = new BarcodeReader();
+		while(!Permission.HasUserAuthorizedPermission(Permission.Camera) && goPanelQRScanner.activeSelf) { yield return null; }
 		webcamTexture.Play();
 		Texture2D snap = new Texture2D(webcamTexture.width, webcamTexture.height, TextureFormat.ARGB32, false);
 		while (string.IsNullOrEmpty(QrCode) && goPanelQRScanner.activeSelf)
 		{
 			try
 			{
+				if(snap.width != webcamTexture.width || snap.height != webcamTexture.height) { Destroy(snap); snap = new Texture2D(webcamTexture.width, webcamTexture.height, TextureFormat.ARGB32, false); }
 				snap.SetPixels32(webcamTexture.GetPixels32());
 				var Result = barCodeReader.Decode(snap.GetRawTextureData(), webcamTexture.width, webcamTexture.height, RGBLuminanceSource.BitmapFormat.ARGB32);
 				if (Result != null)
@@ -481,6 +483,7 @@ public class MainControl : MonoBehaviour
 			yield return null;
 		}
 		webcamTexture.Stop();
+		Destroy(snap);
 	}
 
 	void initPanelLogin(string msg = "")
@@ -712,7 +715,7 @@ public class MainControl : MonoBehaviour
 
 	private void PermissionCheck()
 	{
-		while(!Permission.HasUserAuthorizedPermission(Permission.Camera))
+		if(!Permission.HasUserAuthorizedPermission(Permission.Camera))
 		{
 			Permission.RequestUserPermission(Permission.Camera);
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Cabinet;
 using UnityEngine;
 using UnityEngine.UI;
@@ -75,10 +76,18 @@ public class JobTests : IDisposable
 		Environment.SetEnvironmentVariable("UNITY_WEBCAM_IMAGE", path);
 	}
 
+	// Opens the scanner on the camera's picture; fails, and does not hang, when the click never returns.
+	private string Scanner(Host host)
+	{
+		Task<string> click = Task.Run(() => host.Command("btnQRScanner_click"));
+		Assert.True(click.Wait(20000));
+		return click.Result;
+	}
+
 	private string Spend(Host host, string code)
 	{
 		Camera("syreza:" + code);
-		host.Command("btnQRScanner_click");
+		Scanner(host);
 		return host.Command("btnQRApply_click");
 	}
 
@@ -126,7 +135,7 @@ public class JobTests : IDisposable
 		Host host = LoggedIn();
 		host.Command("btnLogin_click");
 		Camera("https://example.org/");
-		Assert.Equal("tQRMessage: Это не QR код SyreZa\n", host.Command("btnQRScanner_click"));
+		Assert.Equal("tQRMessage: Это не QR код SyreZa\n", Scanner(host));
 		Camera("syreza:A7K2M9");
 		Assert.Equal("tQRApply: Покупатель:  Иванов Иван  Сумма:  1250.00\n", host.Command("btnRepeatScanning_click"));
 		Camera("syreza:ZZZZZZ");
@@ -139,7 +148,7 @@ public class JobTests : IDisposable
 		Host first = LoggedIn();
 		first.Command("btnLogin_click");
 		Camera("syreza:C9X4T6");
-		first.Command("btnQRScanner_click");
+		Scanner(first);
 
 		Assert.Equal("tQRSuccess: QR код  C9X4T6  на сумму  3100.00  погашен\n", Spend(Scene(), "C9X4T6"));
 		Assert.Equal("tQRMessage: QR код уже погашен\n", first.Command("btnQRApply_click"));

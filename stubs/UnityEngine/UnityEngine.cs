@@ -16,11 +16,13 @@ namespace UnityEngine
 		internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		internal static readonly List<GameObject> destroyed = new List<GameObject>();
+		internal static int frames;
 
 		// One frame: Awake, Start and FixedUpdate as Unity calls them, then the coroutines, then Destroy.
 		// Returns how many coroutines are left.
 		public static int Frame()
 		{
+			frames++;
 			foreach(MonoBehaviour b in behaviours.ToList())
 			{
 				if(!b.awoken && b.gameObject.activeInHierarchy) { b.awoken = true; b.Message("Awake"); }
@@ -64,10 +66,11 @@ namespace UnityEngine
 			return copy;
 		}
 
-		// Only objects are destroyed here: src/ destroys no single component.
+		// An object goes, with its children, at the end of the frame; a texture here holds no memory to free.
+		// src/ destroys no single component.
 		public static void Destroy(Object o)
 		{
-			Engine.destroyed.Add((GameObject)o);
+			if(o is GameObject go) { Engine.destroyed.Add(go); }
 		}
 	}
 
@@ -303,8 +306,10 @@ namespace UnityEngine
 		}
 	}
 
-	public class Texture
+	public class Texture : Object
 	{
+		public virtual int width { get; protected set; }
+		public virtual int height { get; protected set; }
 	}
 
 	public class Material
@@ -312,12 +317,14 @@ namespace UnityEngine
 		public Texture mainTexture;
 	}
 
-	// The phone's camera: each Play reads the picture that UNITY_WEBCAM_IMAGE names; none gives no frames.
+	// The phone's camera: each Play reads the picture that UNITY_WEBCAM_IMAGE names; none, or no camera
+	// permission, gives no frames. As on a phone, it shows a 16 by 16 placeholder until the frame after Play.
 	public class WebCamTexture : Texture
 	{
 		private Color32[] pixels = new Color32[0];
-		public int width { get; private set; }
-		public int height { get; private set; }
+		private int played;
+		public override int width { get { return Engine.frames > played ? base.width : 16; } }
+		public override int height { get { return Engine.frames > played ? base.height : 16; } }
 
 		public WebCamTexture(int requestedWidth, int requestedHeight)
 		{
@@ -325,12 +332,14 @@ namespace UnityEngine
 
 		public void Play()
 		{
+			played = Engine.frames;
 			try
 			{
+				if(!Android.Permission.HasUserAuthorizedPermission(Android.Permission.Camera)) { throw new UnauthorizedAccessException(); }
 				ImageResult image = ImageResult.FromMemory(File.ReadAllBytes(Environment.GetEnvironmentVariable("UNITY_WEBCAM_IMAGE")), ColorComponents.RedGreenBlueAlpha);
 				width = image.Width;
 				height = image.Height;
-				pixels = Enumerable.Range(0, width * height).Select(i => new Color32(image.Data[4 * i], image.Data[4 * i + 1], image.Data[4 * i + 2], image.Data[4 * i + 3])).ToArray();
+				pixels = Enumerable.Range(0, image.Width * image.Height).Select(i => new Color32(image.Data[4 * i], image.Data[4 * i + 1], image.Data[4 * i + 2], image.Data[4 * i + 3])).ToArray();
 			}
 			catch(Exception)
 			{
@@ -343,7 +352,7 @@ namespace UnityEngine
 		{
 		}
 
-		public Color32[] GetPixels32() { return pixels; }
+		public Color32[] GetPixels32() { return Engine.frames > played ? pixels : new Color32[16 * 16]; }
 	}
 
 	public enum TextureFormat
@@ -357,9 +366,15 @@ namespace UnityEngine
 
 		public Texture2D(int width, int height, TextureFormat format, bool mipChain)
 		{
+			this.width = width;
+			this.height = height;
 		}
 
-		public void SetPixels32(Color32[] colors) { pixels = colors; }
+		public void SetPixels32(Color32[] colors)
+		{
+			if(colors.Length != width * height) { throw new ArgumentException("SetPixels32: " + colors.Length + " pixels for a " + width + " by " + height + " texture"); }
+			pixels = colors;
+		}
 		public byte[] GetRawTextureData() { return pixels.SelectMany(p => new[] {p.a, p.r, p.g, p.b}).ToArray(); }
 	}
 
@@ -413,14 +428,14 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.Android
 {
-	// Asking grants the permission, as a user who taps Allow.
+	// Asking shows the dialog, which the user answers with Allow once the frame ends, as on a phone.
 	public static class Permission
 	{
 		public const string Camera = "android.permission.CAMERA";
-		private static readonly HashSet<string> granted = new HashSet<string>();
+		private static readonly Dictionary<string, int> asked = new Dictionary<string, int>();
 
-		public static bool HasUserAuthorizedPermission(string permission) { return granted.Contains(permission); }
-		public static void RequestUserPermission(string permission) { granted.Add(permission); }
+		public static bool HasUserAuthorizedPermission(string permission) { return asked.TryGetValue(permission, out int frame) && Engine.frames > frame; }
+		public static void RequestUserPermission(string permission) { asked.TryAdd(permission, Engine.frames); }
 	}
 }
 
