@@ -16,12 +16,12 @@ public class panelLoadingControl : MonoBehaviour {
   Text tLabel;
   //---------------------------------------------------------
   private void Start() {
-    tLabel.color = color_DaDaDa[selectColor];
+    tLabel.color = labelColors[selectColor];
     //Инициализируем вращение
     zAngle = -120 * Time.fixedDeltaTime;
   }
   //---------------------------------------------------------
-  private Color32[] color_DaDaDa = { new Color32(217,36,43,255), 
+  private Color32[] labelColors = { new Color32(217,36,43,255), 
                                      new Color32(238,154,17,255), 
                                      new Color32(7,58,120,255) };
   /// <summary>
@@ -44,7 +44,7 @@ public class panelLoadingControl : MonoBehaviour {
     // Assigns the colour only when the 120-degree sector changes, not on every physics step.
     if(selectColor != n){
       selectColor = n;
-      tLabel.color = color_DaDaDa[selectColor];
+      tLabel.color = labelColors[selectColor];
     }
   }
   //---------------------------------------------------------
