@@ -227,7 +227,7 @@ public class MainControl : MonoBehaviour
 			f = false;
 			yield return uwr.SendWebRequest();
 
-			if(uwr.isNetworkError || uwr.isNetworkError) { f = true; }
+			if(uwr.isNetworkError) { f = true; }
 			else if(uwr.uri.LocalPath == "/cabinet/qr/" + code)
 			{
 				Match m = new Regex("<article[^<]+<h2>([^<]+)</h2>[^<]*<p>([^:]+):([^<]+)</p>[^<]*<p>([^:]+):([^<]+)</p>[\\s\\S]+</article>").Match(uwr.downloadHandler.text);
@@ -295,7 +295,7 @@ public class MainControl : MonoBehaviour
 			f = false;
 			yield return uwr.SendWebRequest();
 
-			if(uwr.isNetworkError || uwr.isNetworkError) { f = true; }
+			if(uwr.isNetworkError) { f = true; }
 			else if(uwr.uri.LocalPath == "/cabinet/qr/")
 			{
 				Match m = new Regex("<article[^<]+<h2>([^<]+)</h2>[^<]*<p>([^:]+):([^<]+)</p>[^<]*<p>([^:]+):([^<]+)</p>[\\s\\S]+</article>").Match(uwr.downloadHandler.text);
@@ -349,7 +349,7 @@ public class MainControl : MonoBehaviour
 			f = false;
 			yield return uwr.SendWebRequest();
 
-			if(uwr.isNetworkError || uwr.isNetworkError) { f = true; }
+			if(uwr.isNetworkError) { f = true; }
 			else if(uwr.uri.LocalPath == "/cabinet/qr/")
 			{
 				Match m = new Regex("<article[^<]+<h2>([^<]+)</h2>[^<]*<p>([^:]+):([^<]+)</p>[^<]*<p>([^:]+):([^<]+)</p>[\\s\\S]+</article>").Match(uwr.downloadHandler.text);
@@ -407,7 +407,7 @@ public class MainControl : MonoBehaviour
 			f = false;
 			yield return uwr.SendWebRequest();
 
-			if(uwr.isNetworkError || uwr.isNetworkError) { f = true; }
+			if(uwr.isNetworkError) { f = true; }
 			else if(uwr.uri.LocalPath == "/cabinet/qr/")
 			{
 				Match m = new Regex("<article[^<]+<h2>([^<]+)</h2>[^<]*<p>([^:]+):([^<]+)</p>[^<]*<p>([^:]+):([^<]+)</p>[\\s\\S]+</article>").Match(uwr.downloadHandler.text);
